@@ -73,6 +73,7 @@ namespace NVR_RALDERIA_EventManager
             ConfigurationController = new DelegateDataDrivenConfigurationController(
                 ecArgs,
                 ApplyConfigurationItems);
+            _devAlertSimulator = new DEV_AlertSimulator(ProcessAlert, () => _channelList, () => AlertsEnabled);
 
             SetupExtensionSupport(args, resources);
         }
@@ -1803,6 +1804,7 @@ namespace NVR_RALDERIA_EventManager
                     // Channels are queried only after a successful subscription. The alertsEnabled
                     // value is pushed after the query.
                     QueryAndReportChannels();
+                    _devAlertSimulator.Start();
 
                     NotifyPropertyChanged("alertsEnabled", new DriverEntityValue(AlertsEnabled));
                     return true;
@@ -2219,14 +2221,15 @@ namespace NVR_RALDERIA_EventManager
         }
 
         /// <summary>
-        /// Order: stop the monitor, drop all subscriptions, dispose the service, then clear the
-        /// field. Errors are logged and do not escape.
+        /// Order: stop the monitor and the simulator, drop all subscriptions, dispose the service,
+        /// then clear the field. Errors are logged and do not escape.
         /// </summary>
         public override void Dispose()
         {
             CrestronConsole.PrintLine("NVR Event Manager driver is shutting down...");
 
             StopPingMonitorThread();
+            _devAlertSimulator.Stop();
 
             try
             {
