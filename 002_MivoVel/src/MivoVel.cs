@@ -80,6 +80,24 @@ namespace MivoVel
             get => Port;
         }
 
+        /// <summary>
+        /// Creates the transport with the connection info and the credentials already given, and
+        /// the protocol whose connection reports reach StateChange.
+        /// </summary>
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new RalderiaTransport();
+            transport.SetConnectionInfo(ipAddress, (ushort)port);
+            transport.SetUsername(_username);
+            transport.SetPassword(_password);
+            ConnectionTransport = transport;
+            Port = port;
+
+            var protocol = new RalderiaProtocol(transport, Id);
+            protocol.StateChange += StateChange;
+            DeviceProtocol = protocol;
+        }
+
         public void Dispose()
         {
             if (ConnectionTransport != null)

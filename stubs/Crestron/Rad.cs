@@ -4,6 +4,7 @@ using System;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Transports;
+using Crestron.SimplSharp;
 
 namespace Crestron.RAD.Common.Transports
 {
@@ -78,6 +79,8 @@ namespace Crestron.RAD.Common.Interfaces
     public interface ITcp
     {
         int Port { get; }
+
+        void Initialize(IPAddress ipAddress, int port);
     }
 
     public interface ISerial { }
