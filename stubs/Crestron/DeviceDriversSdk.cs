@@ -205,29 +205,24 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
     }
 
-    /// <summary>Runs the command that its first argument names, with the remaining arguments.</summary>
-    public class ExtensionDoCommandExecutor : DriverEntityCommand
+    /// <summary>Base of the extension executors: runs an entity command found by id.</summary>
+    public abstract class ExtensionCommandExecutor : DriverEntityCommand
     {
         private readonly Func<string, DriverEntityCommand> _getCommand;
         private readonly DriverLogger _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, DriverEntityCommand> getCommand, DriverLogger logger)
+        protected ExtensionCommandExecutor(Func<string, DriverEntityCommand> getCommand, DriverLogger logger)
         {
             _getCommand = getCommand;
             _logger = logger;
         }
 
-        public override object Execute(object[] arguments)
+        protected bool RunCommand(string commandId, object[] arguments)
         {
-            return RunCommand(_getCommand, _logger, arguments[0] as string, arguments.Skip(1).ToArray());
-        }
-
-        internal static bool RunCommand(Func<string, DriverEntityCommand> getCommand, DriverLogger logger, string commandId, object[] arguments)
-        {
-            var command = commandId == null ? null : getCommand(commandId);
+            var command = commandId == null ? null : _getCommand(commandId);
             if (command == null)
             {
-                logger.Log(LogEntryLevel.ERROR, "Unknown command: " + commandId);
+                _logger.Log(LogEntryLevel.ERROR, "Unknown command: " + commandId);
                 return false;
             }
             command.Execute(arguments);
@@ -235,17 +230,23 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
     }
 
-    /// <summary>Sets property x (first argument) by running command setX with the value as text.</summary>
-    public class ExtensionSetPropertyValueExecutor : DriverEntityCommand
+    /// <summary>Runs the command that its first argument names, with the remaining arguments.</summary>
+    public class ExtensionDoCommandExecutor : ExtensionCommandExecutor
     {
-        private readonly Func<string, DriverEntityCommand> _getCommand;
-        private readonly DriverLogger _logger;
+        public ExtensionDoCommandExecutor(Func<string, DriverEntityCommand> getCommand, DriverLogger logger)
+            : base(getCommand, logger) { }
 
-        public ExtensionSetPropertyValueExecutor(Func<string, DriverEntityCommand> getCommand, DriverLogger logger)
+        public override object Execute(object[] arguments)
         {
-            _getCommand = getCommand;
-            _logger = logger;
+            return RunCommand(arguments[0] as string, arguments.Skip(1).ToArray());
         }
+    }
+
+    /// <summary>Sets property x (first argument) by running command setX with the value as text.</summary>
+    public class ExtensionSetPropertyValueExecutor : ExtensionCommandExecutor
+    {
+        public ExtensionSetPropertyValueExecutor(Func<string, DriverEntityCommand> getCommand, DriverLogger logger)
+            : base(getCommand, logger) { }
 
         public override object Execute(object[] arguments)
         {
@@ -253,7 +254,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             object value = arguments.Length > 1 ? arguments[1] : null;
             string text = value is bool flag ? (flag ? "1" : "0") : Convert.ToString(value, CultureInfo.InvariantCulture);
             string commandId = "set" + char.ToUpperInvariant(propertyId[0]) + propertyId.Substring(1);
-            return ExtensionDoCommandExecutor.RunCommand(_getCommand, _logger, commandId, new object[] { text });
+            return RunCommand(commandId, new object[] { text });
         }
     }
 
