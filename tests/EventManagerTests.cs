@@ -88,7 +88,8 @@ namespace Drivers.Tests
                 Assert.Equal("Total 1 alerts  Unacknowledged 1", driver.LastPush("alertSummary"));
                 Assert.Equal("#warning", driver.LastPush("deviceStatus"));
                 Assert.Equal("#icAlert", driver.LastPush("dynamicIcon"));
-                Assert.Contains(driver.Events, e => e.Id == "onAlertChannel1" && e.Value.ToString() == "MotionAlarmOn");
+                Assert.Contains(driver.Events, e => e.Id == "onAlertChannel0" && e.Value.ToString() == "MotionAlarmOn");
+                Assert.DoesNotContain(driver.Events, e => e.Id == "onAlertChannel1" && e.Value.ToString() == "MotionAlarmOn");
 
                 nvr.PushAlarm("MotionAlarmOff", 1);
                 Thread.Sleep(1000);
@@ -116,6 +117,9 @@ namespace Drivers.Tests
                 Assert.Equal("False", driver.LastPush("hasNextAlertsPage"));
                 Assert.Equal("False", driver.Get("alertList20Visible"));
                 driver.Do("selectAlertsDateYesterday");
+                Assert.Equal("True", driver.LastPush("alertsListEmpty"));
+                Assert.Equal("False", driver.LastPush("alertList1Visible"));
+                driver.Do("selectAlertsDateToday");
                 Assert.StartsWith("Page 1 of 2 pages", driver.LastPush("alertsPageIndicator"));
             }
         }
@@ -245,7 +249,11 @@ namespace Drivers.Tests
                     LoadedDriver.WaitUntil(() => driver.Events.Any(e => e.Id == "onAlertReceived"), 10000);
 
                     Assert.InRange(clock.Elapsed.TotalSeconds, 4.5, 8);
+                    LoadedDriver.WaitUntil(() => driver.Events.Count(e => e.Id.StartsWith("onAlertChannel")) >= 2);
                     Assert.Equal(2, driver.Events.Count(e => e.Id == "onAlertReceived" && e.Value.ToString() == "MotionDetection"));
+                    Assert.Equal(new[] { "onAlertChannel0", "onAlertChannel1" },
+                        driver.Events.Where(e => e.Id.StartsWith("onAlertChannel")).Take(2).Select(e => e.Id));
+                    Assert.StartsWith("D2 ", driver.Get("alert1Type"));
                 }
             }
         }
@@ -268,6 +276,8 @@ namespace Drivers.Tests
                         catch (AggregateException) { }
                     }
                     WaitForAlert(driver, "MotionAlarmOn");
+                    for (int day = 0; day < 6; day++)
+                        driver.Do("selectAlertsDatePrevDay");
                     string oldDay = sixDaysAgo.ToString("yyyy-MM-dd");
                     Func<bool> oldAlertListed = () => Enumerable.Range(1, 20).Any(i => driver.Get("alertList" + i + "Time").StartsWith(oldDay));
                     Assert.True(oldAlertListed());

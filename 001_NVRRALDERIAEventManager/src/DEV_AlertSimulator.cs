@@ -151,7 +151,7 @@ namespace NVR_RALDERIA_EventManager
                     // the documented 0 to 4 range.
                     var evt = new NVRAlertEvent
                     {
-                        ChannelId = i,
+                        ChannelId = ch.ChannelId,
                         ChannelName = ch.ChannelName,
                         AlertType = alertType,
                         AlertTypeRaw = alertType.ToString(),

@@ -50,7 +50,7 @@ namespace NVR_RALDERIA_EventManager
         private int _alertsListCurrentPage = 1;
         /// <summary>
         /// Moved by the date commands, which also reset the page to 1. Next-day moves stop at
-        /// today.
+        /// today. The alert list shows only the alerts of this date.
         /// </summary>
         private DateTime _selectedAlertsDate = DateTime.Today;
         /// <summary>
@@ -300,10 +300,12 @@ namespace NVR_RALDERIA_EventManager
 
             RaiseEntityEvent(new DriverEntityEvent("onAlertReceived", dv));
 
-            // Keys of _channelAlertEvents are list positions 0..n-1, but alert.ChannelId comes
-            // from the recorder. A per-channel event fires only when the two numbers are equal.
-            // Alerts without a match still raise onAlertReceived above.
-            if (_channelAlertEvents.TryGetValue(alert.ChannelId, out var chInst))
+            // Keys of _channelAlertEvents are list positions 0..n-1, and alert.ChannelId comes
+            // from the recorder, so the event is that of the position holding this channel.
+            // Alerts on a channel not in the list still raise onAlertReceived above.
+            int position;
+            lock (_channelListLock) position = _channelList.FindIndex(c => c.ChannelId == alert.ChannelId);
+            if (_channelAlertEvents.TryGetValue(position, out var chInst))
             {
                 chInst.RaiseEvent(dv);
             }
@@ -1345,7 +1347,7 @@ namespace NVR_RALDERIA_EventManager
                 int total = GetFilteredAlertsCount();
                 if (total == 0) return "Total 0 alerts";
                 // Ceiling division: 45 alerts give ceil(45 / 20) = 3 pages, shown as "Page 2 of 3
-                // pages (45 alerts)" on page 2. The count covers the whole history.
+                // pages (45 alerts)" on page 2. The count covers the selected date only.
                 int totalPages = (int)Math.Ceiling((double)total / ALERTS_PAGE_SIZE);
                 return string.Format("Page {0} of {1} pages ({2} alerts)", _alertsListCurrentPage, totalPages, total);
             }
@@ -1373,7 +1375,7 @@ namespace NVR_RALDERIA_EventManager
         {
             lock (_alertsLock)
             {
-                return _alertHistory.Count;
+                return _alertHistory.Count(a => a.Timestamp.Date == _selectedAlertsDate.Date);
             }
         }
 
@@ -1381,10 +1383,11 @@ namespace NVR_RALDERIA_EventManager
         {
             lock (_alertsLock)
             {
-                // Newest first by Timestamp. Page 3 skips 40 and takes up to 20. A page past the
-                // end yields an empty list. The sorted copy is rebuilt on every call, and every
-                // slot getter calls this.
-                var filtered = _alertHistory.OrderByDescending(a => a.Timestamp).ToList();
+                // Only alerts of the selected date, newest first by Timestamp. Page 3 skips 40 and
+                // takes up to 20. A page past the end yields an empty list. The filtered copy is
+                // rebuilt on every call, and every slot getter calls this.
+                var filtered = _alertHistory.Where(a => a.Timestamp.Date == _selectedAlertsDate.Date)
+                    .OrderByDescending(a => a.Timestamp).ToList();
                 totalCount = filtered.Count;
                 int skip = (_alertsListCurrentPage - 1) * ALERTS_PAGE_SIZE;
                 return filtered.Skip(skip).Take(ALERTS_PAGE_SIZE).ToList();
