@@ -60,6 +60,7 @@ namespace Drivers.Tests
 
                 Assert.True(service.RemoveDevice("127.0.0.61"));
                 Assert.False(service.ContainsDevice("127.0.0.61"));
+                Assert.Equal(8990u, service.AddDevice("127.0.0.63", StandIn.Password).LocalPort);
                 service.ClearAllDevices();
                 Assert.Equal(0, service.DeviceCount);
             }

@@ -58,6 +58,13 @@ namespace Drivers.Tests
                 Assert.Equal("3 ch  Online 2", driver.Get("channelSummary"));
                 Assert.Equal("D3 Garage [Offline]", driver.Get("channelList3Name"));
                 Assert.Equal("True", driver.LastPush("alertsEnabled"));
+
+                // A recorder whose digest challenge offers qop=auth is logged in to as well.
+                using (var qopNvr = StandIn.Start("127.0.0.44", qop: true))
+                {
+                    Assert.Null(driver.Configure("127.0.0.44", "80", StandIn.Username, StandIn.Password));
+                    Assert.Equal(1, Count(qopNvr, "POST", "/System/Event/Subscription"));
+                }
             }
         }
 
@@ -272,8 +279,8 @@ namespace Drivers.Tests
                         + ",\"AlarmSrcID\":1,\"AlarmSrcName\":\"Channel1\"}}";
                     using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(1) })
                     {
-                        try { http.PostAsync("http://127.0.0.1:8990/LAPI/V1.0/System/Event/Notification/Alarm", new StringContent(json, Encoding.UTF8)).Wait(); }
-                        catch (AggregateException) { }
+                        var answer = http.PostAsync("http://127.0.0.1:8990/LAPI/V1.0/System/Event/Notification/Alarm", new StringContent(json, Encoding.UTF8)).Result;
+                        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
                     }
                     WaitForAlert(driver, "MotionAlarmOn");
                     for (int day = 0; day < 6; day++)

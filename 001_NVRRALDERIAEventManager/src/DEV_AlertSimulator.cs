@@ -55,13 +55,14 @@ namespace NVR_RALDERIA_EventManager
 
         public void Start()
         {
-            // Only a live thread blocks a restart. A finished thread is simply replaced.
+            // A live thread, even one asked to stop, is kept running. A finished thread is simply
+            // replaced.
+            _stop = false;
             if (_thread != null && _thread.IsAlive)
             {
                 CrestronConsole.PrintLine("[DEV] AlertSimulator: already running, skip start");
                 return;
             }
-            _stop = false;
             // A background thread does not keep the process alive once the driver unloads.
             _thread = new Thread(Run) { IsBackground = true, Name = "DEV_AlertSimulator" };
             _thread.Start();

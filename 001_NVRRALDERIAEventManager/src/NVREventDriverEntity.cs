@@ -218,7 +218,8 @@ namespace NVR_RALDERIA_EventManager
             {
                 if (!Online) return "#offline";
 
-                int unacknowledgedCount = _alertHistory.Count(a => !a.IsAcknowledged);
+                int unacknowledgedCount;
+                lock (_alertsLock) unacknowledgedCount = _alertHistory.Count(a => !a.IsAcknowledged);
                 if (unacknowledgedCount > 0) return "#warning";
 
                 return "#ok";
@@ -232,7 +233,8 @@ namespace NVR_RALDERIA_EventManager
             {
                 if (!Online) return "#icCloudOffline";
 
-                int unacknowledgedCount = _alertHistory.Count(a => !a.IsAcknowledged);
+                int unacknowledgedCount;
+                lock (_alertsLock) unacknowledgedCount = _alertHistory.Count(a => !a.IsAcknowledged);
                 if (unacknowledgedCount > 0) return "#icAlert";
 
                 return "#icDvr";
@@ -243,7 +245,7 @@ namespace NVR_RALDERIA_EventManager
         public int TotalAlertCount { get { return _alertHistory.Count; } }
 
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public int UnacknowledgedCount { get { return _alertHistory.Count(a => !a.IsAcknowledged); } }
+        public int UnacknowledgedCount { get { lock (_alertsLock) return _alertHistory.Count(a => !a.IsAcknowledged); } }
 
         private static bool ParseBool(string value)
         {
@@ -320,7 +322,7 @@ namespace NVR_RALDERIA_EventManager
             {
                 // A return of 0 from UnsubscribeDevice counts as success. Any other value leaves
                 // AlertsEnabled as it was.
-                int result = _nvrAlarmService.UnsubscribeDevice(_host);
+                int result = _nvrAlarmService?.UnsubscribeDevice(_host) ?? -1;
                 if (result == 0)
                 {
                     AlertsEnabled = false;
@@ -330,7 +332,7 @@ namespace NVR_RALDERIA_EventManager
             {
                 // A failed subscribe sets AlertsEnabled false. The property is pushed after either
                 // branch.
-                bool subscribed = _nvrAlarmService.SubscribeDevice(_host);
+                bool subscribed = _nvrAlarmService?.SubscribeDevice(_host) ?? false;
                 if (subscribed)
                 {
                     AlertsEnabled = true;
@@ -1179,7 +1181,8 @@ namespace NVR_RALDERIA_EventManager
             get
             {
                 int total = _alertHistory.Count;
-                int unack = _alertHistory.Count(a => !a.IsAcknowledged);
+                int unack;
+                lock (_alertsLock) unack = _alertHistory.Count(a => !a.IsAcknowledged);
                 if (total == 0) return "No alerts";
                 return string.Format("Total {0} alerts  Unacknowledged {1}", total, unack);
             }
@@ -1193,29 +1196,29 @@ namespace NVR_RALDERIA_EventManager
         /// of time order.
         /// </summary>
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert1Type { get { return _alertHistory.Count >= 1 ? FormatAlertLabel(_alertHistory[_alertHistory.Count - 1]) : ""; } }
+        public string Alert1Type { get { lock (_alertsLock) return _alertHistory.Count >= 1 ? FormatAlertLabel(_alertHistory[_alertHistory.Count - 1]) : ""; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert1Channel { get { return _alertHistory.Count >= 1 ? _alertHistory[_alertHistory.Count - 1].ChannelName : ""; } }
+        public string Alert1Channel { get { lock (_alertsLock) return _alertHistory.Count >= 1 ? _alertHistory[_alertHistory.Count - 1].ChannelName : ""; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert1Time { get { return _alertHistory.Count >= 1 ? FormatAlertTime(_alertHistory[_alertHistory.Count - 1]) : ""; } }
+        public string Alert1Time { get { lock (_alertsLock) return _alertHistory.Count >= 1 ? FormatAlertTime(_alertHistory[_alertHistory.Count - 1]) : ""; } }
 
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool Alert2Visible { get { return _alertHistory.Count >= 2; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert2Type { get { return _alertHistory.Count >= 2 ? FormatAlertLabel(_alertHistory[_alertHistory.Count - 2]) : ""; } }
+        public string Alert2Type { get { lock (_alertsLock) return _alertHistory.Count >= 2 ? FormatAlertLabel(_alertHistory[_alertHistory.Count - 2]) : ""; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert2Channel { get { return _alertHistory.Count >= 2 ? _alertHistory[_alertHistory.Count - 2].ChannelName : ""; } }
+        public string Alert2Channel { get { lock (_alertsLock) return _alertHistory.Count >= 2 ? _alertHistory[_alertHistory.Count - 2].ChannelName : ""; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert2Time { get { return _alertHistory.Count >= 2 ? FormatAlertTime(_alertHistory[_alertHistory.Count - 2]) : ""; } }
+        public string Alert2Time { get { lock (_alertsLock) return _alertHistory.Count >= 2 ? FormatAlertTime(_alertHistory[_alertHistory.Count - 2]) : ""; } }
 
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool Alert3Visible { get { return _alertHistory.Count >= 3; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert3Type { get { return _alertHistory.Count >= 3 ? FormatAlertLabel(_alertHistory[_alertHistory.Count - 3]) : ""; } }
+        public string Alert3Type { get { lock (_alertsLock) return _alertHistory.Count >= 3 ? FormatAlertLabel(_alertHistory[_alertHistory.Count - 3]) : ""; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert3Channel { get { return _alertHistory.Count >= 3 ? _alertHistory[_alertHistory.Count - 3].ChannelName : ""; } }
+        public string Alert3Channel { get { lock (_alertsLock) return _alertHistory.Count >= 3 ? _alertHistory[_alertHistory.Count - 3].ChannelName : ""; } }
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
-        public string Alert3Time { get { return _alertHistory.Count >= 3 ? FormatAlertTime(_alertHistory[_alertHistory.Count - 3]) : ""; } }
+        public string Alert3Time { get { lock (_alertsLock) return _alertHistory.Count >= 3 ? FormatAlertTime(_alertHistory[_alertHistory.Count - 3]) : ""; } }
 
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool ShowMoreButton { get { return _alertHistory.Count > 3; } }
@@ -1929,8 +1932,9 @@ namespace NVR_RALDERIA_EventManager
                         Thread.Sleep(30000);
                         // StopPingMonitorThread waits only 2 s, but this thread may be partway
                         // through its 30 s sleep. This check lets a thread that outlived the join
-                        // exit without touching any state once it wakes.
-                        if (_stopPingMonitor) return;
+                        // exit without touching any state once it wakes, even when a newer
+                        // monitor has been started meanwhile and reset the flag.
+                        if (_stopPingMonitor || _pingMonitorThread != Thread.CurrentThread) return;
 
                         var pingResult = TestNetworkConnectivity(hostToMonitor);
                         // Only state changes act here. Losing reachability while Online marks the
@@ -1943,6 +1947,7 @@ namespace NVR_RALDERIA_EventManager
                             Online = false;
                             NotifyOnlineStatusProperties();
                             AlertsEnabled = false;
+                            NotifyPropertyChanged("alertsEnabled", new DriverEntityValue(AlertsEnabled));
                             _nvrAlarmService?.UnsubscribeDevice(hostToMonitor);
                             CrestronConsole.PrintLine("Ping monitor: NVR " + hostToMonitor + " unreachable");
                         }

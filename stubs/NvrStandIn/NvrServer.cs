@@ -1,6 +1,7 @@
 // Stand-in for the network video recorder (NVR), a device: a small HTTP server answering the
-// "LAPI" calls that both drivers make, behind digest login (MD5, no qop), and pushing alarm
-// notifications to the subscribers it remembers. It binds to 127.0.0.x only.
+// "LAPI" calls that both drivers make, behind digest login (MD5, no qop unless asked to offer
+// qop=auth with an opaque value), and pushing alarm notifications to the subscribers it
+// remembers. It binds to 127.0.0.x only.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -56,6 +57,8 @@ namespace NvrStandIn
         private readonly string _username;
         private readonly string _password;
         private readonly IReadOnlyList<NvrChannel> _channels;
+        private readonly bool _offerQop;
+        private readonly string _opaque = Guid.NewGuid().ToString("N");
         private readonly ConcurrentDictionary<string, bool> _nonces = new ConcurrentDictionary<string, bool>();
         private readonly Dictionary<uint, Subscription> _subscriptions = new Dictionary<uint, Subscription>();
         private readonly List<NvrRequest> _requests = new List<NvrRequest>();
@@ -64,7 +67,7 @@ namespace NvrStandIn
         private uint _lastSubscriptionId;
         private int _alarmSeq;
 
-        public NvrServer(string address, int port, string username, string password, IEnumerable<NvrChannel> channels)
+        public NvrServer(string address, int port, string username, string password, IEnumerable<NvrChannel> channels, bool offerQop = false)
         {
             if (!IsLoopback(address))
                 throw new ArgumentException("The stand-in binds to 127.0.0.x only: " + address);
@@ -73,6 +76,7 @@ namespace NvrStandIn
             _username = username;
             _password = password;
             _channels = channels.ToList();
+            _offerQop = offerQop;
         }
 
         /// <summary>The requests accepted so far, oldest first.</summary>
@@ -149,7 +153,7 @@ namespace NvrStandIn
             }
             catch (Exception)
             {
-                // The driver takes the notification and never answers, so the push times out.
+                // A receiver that does not answer in time is not waited for.
             }
         }
 
@@ -168,11 +172,12 @@ namespace NvrStandIn
                 body = reader.ReadToEnd();
             try
             {
-                if (!Authorized(request.Headers["Authorization"], request.HttpMethod))
+                if (!Authorized(request.Headers["Authorization"], request.HttpMethod, request.RawUrl))
                 {
                     string nonce = Guid.NewGuid().ToString("N");
                     _nonces[nonce] = true;
-                    context.Response.AddHeader("WWW-Authenticate", $"Digest realm=\"{Realm}\", nonce=\"{nonce}\"");
+                    string qop = _offerQop ? $", qop=\"auth\", opaque=\"{_opaque}\"" : "";
+                    context.Response.AddHeader("WWW-Authenticate", $"Digest realm=\"{Realm}\", nonce=\"{nonce}\"{qop}");
                     Reply(context.Response, 401, "text/plain", "Unauthorized");
                     return;
                 }
@@ -200,20 +205,29 @@ namespace NvrStandIn
             response.Close();
         }
 
-        /// <summary>Checks a digest answer: MD5(HA1:nonce:HA2) against a nonce this server issued.</summary>
-        private bool Authorized(string header, string method)
+        /// <summary>
+        /// Checks a digest answer against a nonce this server issued and the request's own target:
+        /// MD5(HA1:nonce:HA2), or, when qop is offered, MD5(HA1:nonce:nc:cnonce:auth:HA2) with the
+        /// opaque value sent back.
+        /// </summary>
+        private bool Authorized(string header, string method, string target)
         {
             if (header == null || !header.StartsWith("Digest ", StringComparison.OrdinalIgnoreCase))
                 return false;
             var fields = new Dictionary<string, string>();
-            foreach (Match field in Regex.Matches(header, "(\\w+)=\"([^\"]*)\""))
-                fields[field.Groups[1].Value] = field.Groups[2].Value;
-            if (!fields.TryGetValue("nonce", out string nonce) || !_nonces.TryRemove(nonce, out _))
+            foreach (Match field in Regex.Matches(header, "(\\w+)=(?:\"([^\"]*)\"|([^,\\s]*))"))
+                fields[field.Groups[1].Value] = field.Groups[2].Success ? field.Groups[2].Value : field.Groups[3].Value;
+            if (!fields.TryGetValue("nonce", out string nonce) || !_nonces.TryRemove(nonce, out _)
+                || fields.GetValueOrDefault("uri") != target)
                 return false;
             string ha1 = Md5($"{_username}:{Realm}:{_password}");
-            string ha2 = Md5($"{method}:{fields.GetValueOrDefault("uri")}");
+            string ha2 = Md5($"{method}:{target}");
+            string expected = !_offerQop ? Md5($"{ha1}:{nonce}:{ha2}")
+                : fields.GetValueOrDefault("qop") == "auth" && fields.GetValueOrDefault("opaque") == _opaque
+                    ? Md5($"{ha1}:{nonce}:{fields.GetValueOrDefault("nc")}:{fields.GetValueOrDefault("cnonce")}:auth:{ha2}")
+                    : null;
             return fields.GetValueOrDefault("username") == _username
-                && fields.GetValueOrDefault("response") == Md5($"{ha1}:{nonce}:{ha2}");
+                && expected != null && fields.GetValueOrDefault("response") == expected;
         }
 
         private static string Md5(string text)

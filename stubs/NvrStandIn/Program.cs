@@ -10,7 +10,7 @@ namespace NvrStandIn
     public static class Program
     {
         private const string Usage =
-            "usage: NvrStandIn --password <password> [--address 127.0.0.2] [--port 80] [--username admin] [--channels \"Gate,Yard:offline\"]";
+            "usage: NvrStandIn --password <password> [--address 127.0.0.2] [--port 80] [--username admin] [--channels \"Gate,Yard:offline\"] [--qop auth]";
 
         public static int Main(string[] args)
         {
@@ -35,7 +35,8 @@ namespace NvrStandIn
                     ? new NvrChannel(name.Substring(0, name.Length - ":offline".Length), false)
                     : new NvrChannel(name, true));
 
-            using (var server = new NvrServer(options["--address"], int.Parse(options["--port"]), options["--username"], password, channels))
+            using (var server = new NvrServer(options["--address"], int.Parse(options["--port"]), options["--username"], password, channels,
+                options.GetValueOrDefault("--qop") == "auth"))
             {
                 server.Start();
                 Console.WriteLine($"NVR stand-in listening on http://{options["--address"]}:{options["--port"]}/ (type: alarm <AlarmType> <channelNumber>)");

@@ -102,7 +102,7 @@ namespace NVR_RALDERIA_EventManager.NVRServices
 
             // 构建认证头
             var uri = new Uri(url);
-            digestInfo["uri"] = uri.AbsolutePath;
+            digestInfo["uri"] = uri.PathAndQuery;
             digestInfo["method"] = method.ToUpperInvariant();
             digestInfo["username"] = username;
             digestInfo["password"] = passwd;
@@ -139,6 +139,7 @@ namespace NVR_RALDERIA_EventManager.NVRServices
                 var authErrorResponse = e.Response as HttpWebResponse;
                 if (authErrorResponse != null)
                 {
+                    using (authErrorResponse)
                     using (var memoryStream = new System.IO.MemoryStream())
                     {
                         authErrorResponse.GetResponseStream().CopyTo(memoryStream);
@@ -257,6 +258,15 @@ namespace NVR_RALDERIA_EventManager.NVRServices
                     {
                         result["realm"] = ExtractQuotedValue(trimmed);
                     }
+                    else if (trimmed.Contains("opaque="))
+                    {
+                        result["opaque"] = ExtractQuotedValue(trimmed);
+                    }
+                    else if (trimmed.StartsWith("qop="))
+                    {
+                        // 仅支持 qop=auth
+                        result["qop"] = "auth";
+                    }
                 }
             }
 
@@ -304,13 +314,20 @@ namespace NVR_RALDERIA_EventManager.NVRServices
             string HA1 = GetMD5(d["username"] + ":" + d["realm"] + ":" + d["password"]);
             string HA2 = GetMD5(d["method"] + ":" + d["uri"]);
             string nonce = d["nonce"];
+            // 设备提供 qop 时，响应为 MD5(HA1:nonce:nc:cnonce:qop:HA2)，并携带 qop、nc、cnonce
+            string nc = "00000001";
+            string cnonce = Guid.NewGuid().ToString("N");
 
-            string response = GetMD5(HA1 + ":" + nonce + ":" + HA2);
+            string response = d.ContainsKey("qop")
+                ? GetMD5(HA1 + ":" + nonce + ":" + nc + ":" + cnonce + ":" + qop + ":" + HA2)
+                : GetMD5(HA1 + ":" + nonce + ":" + HA2);
 
             return "Digest username=\"" + d["username"] + "\", " +
                    "realm=\"" + d["realm"] + "\", " +
                    "nonce=\"" + nonce + "\", " +
                    "uri=\"" + d["uri"] + "\", " +
+                   (d.ContainsKey("qop") ? "qop=" + qop + ", nc=" + nc + ", cnonce=\"" + cnonce + "\", " : "") +
+                   (d.ContainsKey("opaque") ? "opaque=\"" + d["opaque"] + "\", " : "") +
                    "response=\"" + response + "\"";
         }
 

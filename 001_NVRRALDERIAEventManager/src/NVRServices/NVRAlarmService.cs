@@ -132,8 +132,10 @@ namespace NVR_RALDERIA_EventManager.NVRServices
                     return _devices[ip];
                 }
 
-                // 计算端口：默认起始端口8990，每个设备递增
-                uint devicePort = port ?? (uint)(8990 + _devices.Count);
+                // 计算端口：默认从8990起，取第一个未被现有设备占用的端口
+                uint devicePort = port ?? 8990;
+                while (port == null && _devices.Values.Any(d => d.LocalPort == devicePort))
+                    devicePort++;
 
                 // 创建新的NVRDeviceService实例
                 var deviceService = new NVRDeviceService(ip, password, devicePort, localIP, username);

@@ -384,6 +384,13 @@ namespace NVR_RALDERIA_EventManager.NVRServices
 
                 byte[] bytes = _authHelper.DigestRequest("PUT", url, postData, Credential, Username);
 
+                var response = _authHelper.Deserialize<NVRLAPIResponse>(Encoding.UTF8.GetString(bytes));
+                if (!IsResponseSuccess(response))
+                {
+                    OnLogMessage($"[{IP}] ⚠️ 通道{channelId} PTZ控制失败", LogType.Warning);
+                    return false;
+                }
+
                 OnLogMessage($"[{IP}] 通道{channelId} PTZ控制执行成功", LogType.Success);
                 return true;
             }
@@ -417,6 +424,13 @@ namespace NVR_RALDERIA_EventManager.NVRServices
 
                 // PUT请求
                 byte[] bytes = _authHelper.DigestRequest("PUT", url, postData, Credential, Username);
+
+                var response = _authHelper.Deserialize<NVRLAPIResponse>(Encoding.UTF8.GetString(bytes));
+                if (!IsResponseSuccess(response))
+                {
+                    OnLogMessage($"[{IP}] ⚠️ HMI控制失败: Button={button}, Status={status}", LogType.Warning);
+                    return false;
+                }
 
                 OnLogMessage($"[{IP}] HMI控制: Button={button}, Status={status}", LogType.Success);
                 return true;
@@ -700,7 +714,7 @@ namespace NVR_RALDERIA_EventManager.NVRServices
             {
                 try
                 {
-                    _alarmListener.Stop();
+                    _alarmListener.Close();
                     OnLogMessage($"[{IP}] 已停止告警监听服务", LogType.Info);
                 }
                 catch (Exception ex)
@@ -802,6 +816,11 @@ namespace NVR_RALDERIA_EventManager.NVRServices
             catch (Exception ex)
             {
                 OnLogMessage($"[{IP}] ❌ 处理告警请求失败: {ex.Message}", LogType.Error);
+            }
+            finally
+            {
+                // 应答并关闭连接，推送方不必等待超时
+                try { context.Response.Close(); } catch (Exception) { }
             }
         }
 
