@@ -36,6 +36,11 @@ namespace Drivers.Tests
                 Assert.True(cableBox.IsAuthenticated);
                 Assert.Equal(new[] { "/LAPI/V1.0/System/Security/Login" }, Paths(nvr));
             }
+            // A recorder whose digest challenge offers qop=auth and an opaque value.
+            using (StandIn.Start("127.0.0.57", Port, qop: true))
+            {
+                Assert.True(Connected("127.0.0.57", StandIn.Password).IsAuthenticated);
+            }
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace MivoVel.Driver
             }
 
             var uri = new Uri(url);
-            challenge["uri"] = uri.AbsolutePath;
+            challenge["uri"] = uri.PathAndQuery;
             // The method is uppercased for the hash, while the request line uses method as passed.
             challenge["method"] = method.ToUpperInvariant();
             challenge["username"] = username;
@@ -130,6 +130,7 @@ namespace MivoVel.Driver
                 var response = webEx.Response as HttpWebResponse;
                 if (response != null)
                 {
+                    using (response)
                     using (var ms = new MemoryStream())
                     {
                         response.GetResponseStream().CopyTo(ms);
@@ -148,8 +149,8 @@ namespace MivoVel.Driver
             if (string.IsNullOrEmpty(header) || !header.StartsWith("Digest", StringComparison.OrdinalIgnoreCase))
                 return dict;
 
-            // Skips the six characters of "Digest". Only nonce and realm are kept; other
-            // parameters such as qop or opaque are dropped.
+            // Skips the six characters of "Digest". Nonce, realm and opaque are kept; an offered qop
+            // is answered with qop=auth, the only one supported.
             string paramsPart = header.Substring(6).Trim();
             var items = paramsPart.Split(new[] { ',' });
 
@@ -163,6 +164,14 @@ namespace MivoVel.Driver
                 else if (trimmed.Contains("realm="))
                 {
                     dict["realm"] = ExtractQuotedValue(trimmed);
+                }
+                else if (trimmed.Contains("opaque="))
+                {
+                    dict["opaque"] = ExtractQuotedValue(trimmed);
+                }
+                else if (trimmed.StartsWith("qop="))
+                {
+                    dict["qop"] = "auth";
                 }
             }
 
@@ -200,18 +209,24 @@ namespace MivoVel.Driver
 
         private static string BuildDigestAuthorization(Dictionary<string, string> d)
         {
-            // The response is MD5(HA1:nonce:HA2), the form without qop, so no nc or cnonce is
-            // computed or sent.
+            // The response is MD5(HA1:nonce:HA2), or MD5(HA1:nonce:nc:cnonce:qop:HA2) with qop,
+            // nc and cnonce sent when the challenge offered qop. An offered opaque is sent back.
             string HA1 = GetMD5(d["username"] + ":" + d["realm"] + ":" + d["password"]);
             string HA2 = GetMD5(d["method"] + ":" + d["uri"]); // no extra space!
             string nonce = d["nonce"];
-            string response = GetMD5(HA1 + ":" + nonce + ":" + HA2);
+            string nc = "00000001";
+            string cnonce = Guid.NewGuid().ToString("N");
+            string response = d.ContainsKey("qop")
+                ? GetMD5(HA1 + ":" + nonce + ":" + nc + ":" + cnonce + ":auth:" + HA2)
+                : GetMD5(HA1 + ":" + nonce + ":" + HA2);
 
             return $"Digest " +
                    $"username=\"{d["username"]}\", " +
                    $"realm=\"{d["realm"]}\", " +
                    $"nonce=\"{nonce}\", " +
                    $"uri=\"{d["uri"]}\", " +
+                   (d.ContainsKey("qop") ? $"qop=auth, nc={nc}, cnonce=\"{cnonce}\", " : "") +
+                   (d.ContainsKey("opaque") ? $"opaque=\"{d["opaque"]}\", " : "") +
                    $"response=\"{response}\"";
         }
     }

@@ -112,7 +112,8 @@ namespace MivoVel.Driver
                 _lock.Enter();
 
                 // Returns null on missing credentials or on any request error. Callers carry on
-                // without a response.
+                // without a response; a request error also ends the login and reports the
+                // connection lost.
                 if (string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(_password))
                 {
                     LogHelper.Error("Transport/SafeDispatch: Missing username or password");
@@ -129,6 +130,8 @@ namespace MivoVel.Driver
             {
                 LogHelper.Error($"Transport/SafeDispatch: Error - {ex.Message}");
                 _connectionState = 0; // disconnected
+                IsLoggedIn = false;
+                ConnectionChanged?.Invoke(false);
                 return null;
             }
             finally
@@ -155,8 +158,7 @@ namespace MivoVel.Driver
             if (!IsLoggedIn)
             {
                 LogHelper.Warn("Transport/SendMethod: Not logged in, attempting login first");
-                // Login runs on demand. A failed key request never clears IsLoggedIn, so this only
-                // retries after Stop or a failed login.
+                // Login runs on demand: after Stop, a failed login or a failed key request.
                 if (!Login())
                 {
                     LogHelper.Error("Transport/SendMethod: Login failed, cannot send command");
