@@ -218,8 +218,7 @@ namespace NVR_RALDERIA_EventManager
             {
                 if (!Online) return "#offline";
 
-                int unacknowledgedCount;
-                lock (_alertsLock) unacknowledgedCount = _alertHistory.Count(a => !a.IsAcknowledged);
+                int unacknowledgedCount = UnacknowledgedCount;
                 if (unacknowledgedCount > 0) return "#warning";
 
                 return "#ok";
@@ -233,8 +232,7 @@ namespace NVR_RALDERIA_EventManager
             {
                 if (!Online) return "#icCloudOffline";
 
-                int unacknowledgedCount;
-                lock (_alertsLock) unacknowledgedCount = _alertHistory.Count(a => !a.IsAcknowledged);
+                int unacknowledgedCount = UnacknowledgedCount;
                 if (unacknowledgedCount > 0) return "#icAlert";
 
                 return "#icDvr";
@@ -1181,8 +1179,7 @@ namespace NVR_RALDERIA_EventManager
             get
             {
                 int total = _alertHistory.Count;
-                int unack;
-                lock (_alertsLock) unack = _alertHistory.Count(a => !a.IsAcknowledged);
+                int unack = UnacknowledgedCount;
                 if (total == 0) return "No alerts";
                 return string.Format("Total {0} alerts  Unacknowledged {1}", total, unack);
             }
