@@ -39,7 +39,7 @@ namespace NVR_RALDERIA_EventManager
         /// A position in _channelList, not the recorder's channel id. It is 0 by default and again
         /// after Clear.
         /// </summary>
-        private int _selectedChannelId = 0;
+        private int _selectedChannelIndex = 0;
         private List<NVRChannelInfo> _channelList = new List<NVRChannelInfo>();
         private readonly object _channelListLock = new object();
         private List<NVRAlertEvent> _alertHistory = new List<NVRAlertEvent>();
@@ -733,17 +733,17 @@ namespace NVR_RALDERIA_EventManager
         public bool ChannelList20Visible { get { return GetChannelListVisible(20); } }
 
         /// <summary>
-        /// _selectedChannelId is a list position. If the list shrinks below it, the name reads "No
-        /// Channel Selected" while the stored position stays as it was.
+        /// _selectedChannelIndex is a list position. If the list shrinks below it, the name reads
+        /// "No Channel Selected" while the stored position stays as it was.
         /// </summary>
         [EntityProperty, EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string SelectedChannelName
         {
             get
             {
-                if (_selectedChannelId >= 0 && _selectedChannelId < _channelList.Count)
+                if (_selectedChannelIndex >= 0 && _selectedChannelIndex < _channelList.Count)
                 {
-                    return _channelList[_selectedChannelId].ChannelName;
+                    return _channelList[_selectedChannelIndex].ChannelName;
                 }
                 return "No Channel Selected";
             }
@@ -754,24 +754,24 @@ namespace NVR_RALDERIA_EventManager
         {
             get
             {
-                if (_selectedChannelId >= 0 && _selectedChannelId < _channelList.Count)
+                if (_selectedChannelIndex >= 0 && _selectedChannelIndex < _channelList.Count)
                 {
-                    return _channelList[_selectedChannelId].IsOnline ? "Online" : "Offline";
+                    return _channelList[_selectedChannelIndex].IsOnline ? "Online" : "Offline";
                 }
                 return "";
             }
         }
 
         /// <summary>
-        /// channelId is a list position. Out-of-range values are ignored and keep the current
+        /// channelIndex is a list position. Out-of-range values are ignored and keep the current
         /// selection.
         /// </summary>
-        public void SelectChannel(int channelId)
+        public void SelectChannel(int channelIndex)
         {
-            if (channelId >= 0 && channelId < _channelList.Count)
+            if (channelIndex >= 0 && channelIndex < _channelList.Count)
             {
-                _selectedChannelId = channelId;
-                CrestronConsole.PrintLine(string.Format("SelectChannel: Selected channel {0} ({1})", _selectedChannelId, SelectedChannelName));
+                _selectedChannelIndex = channelIndex;
+                CrestronConsole.PrintLine(string.Format("SelectChannel: Selected channel {0} ({1})", _selectedChannelIndex, SelectedChannelName));
                 NotifySelectedChannelProperties();
             }
         }
@@ -1001,7 +1001,7 @@ namespace NVR_RALDERIA_EventManager
 
         private void SendPanTiltCommand(double panSpeed, double tiltSpeed)
         {
-            if (string.IsNullOrEmpty(_host) || _nvrAlarmService == null || _selectedChannelId < 0)
+            if (string.IsNullOrEmpty(_host) || _nvrAlarmService == null || _selectedChannelIndex < 0)
             {
                 return;
             }
@@ -1029,11 +1029,11 @@ namespace NVR_RALDERIA_EventManager
 
                 // Each command is a 500 ms pulse: start, wait, stop. The wait blocks the calling
                 // thread. If the first call throws, the stop is not sent. The speeds only choose
-                // the direction, and 5 is passed as the fixed speed argument. _selectedChannelId
+                // the direction, and 5 is passed as the fixed speed argument. _selectedChannelIndex
                 // is the position in _channelList, not NVRChannelInfo.ChannelId.
-                _nvrAlarmService.PTZControl(_host, _selectedChannelId, cmd, 5);
+                _nvrAlarmService.PTZControl(_host, _selectedChannelIndex, cmd, 5);
                 Thread.Sleep(500);
-                _nvrAlarmService.PTZControl(_host, _selectedChannelId, NVRAlarmService.PTZCommand.Stop, 5);
+                _nvrAlarmService.PTZControl(_host, _selectedChannelIndex, NVRAlarmService.PTZCommand.Stop, 5);
             }
             catch (Exception ex)
             {
@@ -1075,7 +1075,7 @@ namespace NVR_RALDERIA_EventManager
         /// </summary>
         private void SendZoomCommand(double zoomSpeed)
         {
-            if (string.IsNullOrEmpty(_host) || _nvrAlarmService == null || _selectedChannelId < 0)
+            if (string.IsNullOrEmpty(_host) || _nvrAlarmService == null || _selectedChannelIndex < 0)
             {
                 return;
             }
@@ -1090,9 +1090,9 @@ namespace NVR_RALDERIA_EventManager
                 else
                     cmd = NVRAlarmService.PTZCommand.Stop;
 
-                _nvrAlarmService.PTZControl(_host, _selectedChannelId, cmd, 5);
+                _nvrAlarmService.PTZControl(_host, _selectedChannelIndex, cmd, 5);
                 Thread.Sleep(500);
-                _nvrAlarmService.PTZControl(_host, _selectedChannelId, NVRAlarmService.PTZCommand.Stop, 5);
+                _nvrAlarmService.PTZControl(_host, _selectedChannelIndex, NVRAlarmService.PTZCommand.Stop, 5);
             }
             catch (Exception ex)
             {
@@ -2210,7 +2210,7 @@ namespace NVR_RALDERIA_EventManager
             _port = 80;
             _username = "";
             _password = "";
-            _selectedChannelId = 0;
+            _selectedChannelIndex = 0;
 
             try
             {
