@@ -403,7 +403,7 @@ namespace NVR_RALDERIA_EventManager.NVRServices
 
         public bool PTZStop(int channelId)
         {
-            return PTZControl(channelId, 1025, 0, 0, 0);
+            return PTZControl(channelId, (uint)NVRAlarmService.PTZCommand.Stop, 0, 0, 0);
         }
 
         /// <summary>
