@@ -33,7 +33,7 @@ public sealed class EntryPoint : DriverAssemblyEntryPoint
         var configurableEntity = new ConfigurableDriverEntity(driver.ControllerId, driver, driver.ConfigurationController);
 
         // No localization is provided, so the controller is created with null.
-        var localization = (IDriverControllerLocalization)null;
+        IDriverControllerLocalization localization = null;
         return new DispatchingDeviceController(
             configurableEntity,
             args,

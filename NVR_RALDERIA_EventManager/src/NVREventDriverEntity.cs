@@ -69,9 +69,9 @@ namespace NVR_RALDERIA_EventManager
         {
             // Apply and Clear requests from the configuration controller are routed to
             // ApplyConfigurationItems.
-            var ecArgs = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
+            var configurationArgs = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
             ConfigurationController = new DelegateDataDrivenConfigurationController(
-                ecArgs,
+                configurationArgs,
                 ApplyConfigurationItems);
             _devAlertSimulator = new DEV_AlertSimulator(ProcessAlert, () => _channelList, () => AlertsEnabled);
 
@@ -218,8 +218,7 @@ namespace NVR_RALDERIA_EventManager
             {
                 if (!Online) return "#offline";
 
-                int unacknowledgedCount = UnacknowledgedCount;
-                if (unacknowledgedCount > 0) return "#warning";
+                if (UnacknowledgedCount > 0) return "#warning";
 
                 return "#ok";
             }
@@ -232,8 +231,7 @@ namespace NVR_RALDERIA_EventManager
             {
                 if (!Online) return "#icCloudOffline";
 
-                int unacknowledgedCount = UnacknowledgedCount;
-                if (unacknowledgedCount > 0) return "#icAlert";
+                if (UnacknowledgedCount > 0) return "#icAlert";
 
                 return "#icDvr";
             }
@@ -975,28 +973,28 @@ namespace NVR_RALDERIA_EventManager
             [EntityParameter] NVR_RALDERIA_EventManager.Definitions.CommandFunction action,
             [EntityParameter(DefaultValue = 0.5, OptionalParameter = true)] double? speed)
         {
-            SendPanTiltCommand(-1.0 * (speed ?? 0.5), 0);
+            SendPanTiltCommand(-(speed ?? 0.5), 0);
         }
 
         public void PanRight(
             [EntityParameter] NVR_RALDERIA_EventManager.Definitions.CommandFunction action,
             [EntityParameter(DefaultValue = 0.5, OptionalParameter = true)] double? speed)
         {
-            SendPanTiltCommand(1.0 * (speed ?? 0.5), 0);
+            SendPanTiltCommand(speed ?? 0.5, 0);
         }
 
         public void TiltUp(
             [EntityParameter] NVR_RALDERIA_EventManager.Definitions.CommandFunction action,
             [EntityParameter(DefaultValue = 0.5, OptionalParameter = true)] double? speed)
         {
-            SendPanTiltCommand(0, 1.0 * (speed ?? 0.5));
+            SendPanTiltCommand(0, speed ?? 0.5);
         }
 
         public void TiltDown(
             [EntityParameter] NVR_RALDERIA_EventManager.Definitions.CommandFunction action,
             [EntityParameter(DefaultValue = 0.5, OptionalParameter = true)] double? speed)
         {
-            SendPanTiltCommand(0, -1.0 * (speed ?? 0.5));
+            SendPanTiltCommand(0, -(speed ?? 0.5));
         }
 
         private void SendPanTiltCommand(double panSpeed, double tiltSpeed)
@@ -1058,14 +1056,14 @@ namespace NVR_RALDERIA_EventManager
             [EntityParameter] NVR_RALDERIA_EventManager.Definitions.CommandFunction action,
             [EntityParameter(OptionalParameter = true)] double speed)
         {
-            SendZoomCommand(1.0 * speed);
+            SendZoomCommand(speed);
         }
 
         public void ZoomOut(
             [EntityParameter] NVR_RALDERIA_EventManager.Definitions.CommandFunction action,
             [EntityParameter(OptionalParameter = true)] double speed)
         {
-            SendZoomCommand(-1.0 * speed);
+            SendZoomCommand(-speed);
         }
 
         /// <summary>

@@ -507,9 +507,9 @@ namespace NVR_RALDERIA_EventManager.NVRServices
                 if (IsResponseSuccess(response))
                 {
                     NVRPresetListData data = null;
-                    if (response.Response.Data is NVRPresetListData)
+                    if (response.Response.Data is NVRPresetListData presetListData)
                     {
-                        data = (NVRPresetListData)response.Response.Data;
+                        data = presetListData;
                     }
                     else if (response.Response.Data != null)
                     {
@@ -586,9 +586,9 @@ namespace NVR_RALDERIA_EventManager.NVRServices
                 if (IsResponseSuccess(response))
                 {
                     NVRFocusInfo focusInfo = null;
-                    if (response.Response.Data is NVRFocusInfo)
+                    if (response.Response.Data is NVRFocusInfo focusInfoData)
                     {
-                        focusInfo = (NVRFocusInfo)response.Response.Data;
+                        focusInfo = focusInfoData;
                     }
                     else if (response.Response.Data != null)
                     {
@@ -935,13 +935,12 @@ namespace NVR_RALDERIA_EventManager.NVRServices
             if (data == null)
                 return null;
 
-            if (data is NVRSubscriptionResponseData)
+            if (data is NVRSubscriptionResponseData subscriptionData)
             {
-                return (NVRSubscriptionResponseData)data;
+                return subscriptionData;
             }
-            else if (data is string)
+            else if (data is string str)
             {
-                string str = (string)data;
                 if (!string.IsNullOrEmpty(str) && str != "null")
                 {
                     return _authHelper.Deserialize<NVRSubscriptionResponseData>(str);
