@@ -653,19 +653,11 @@ namespace NVR_RALDERIA_EventManager.NVRServices
         private void OnLogMessage(string message, LogType logType)
         {
             // 同时输出到控制台便于调试
-            try
+            if (logType == LogType.Error || logType == LogType.Warning)
             {
-                if (logType == LogType.Error || logType == LogType.Warning)
-                {
-                    Crestron.SimplSharp.CrestronConsole.PrintLine($"[NVRAlarmService.OnLogMessage]{message}");
-                }
+                Crestron.SimplSharp.CrestronConsole.PrintLine($"[NVRAlarmService.OnLogMessage]{message}");
             }
-            catch (Exception)
-            {
 
-                throw;
-            }
-            
             LogMessage?.Invoke(this, new NVRLogMessageEventArgs(message, logType, null, null));
         }
 

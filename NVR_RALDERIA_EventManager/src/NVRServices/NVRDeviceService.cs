@@ -985,16 +985,9 @@ namespace NVR_RALDERIA_EventManager.NVRServices
 
         protected virtual void OnLogMessage(string message, LogType logType)
         {
-            try
+            if (logType == LogType.Error || logType == LogType.Warning || logType == LogType.Alarm || logType == LogType.Success)
             {
-                if (logType == LogType.Error || logType == LogType.Warning || logType == LogType.Alarm || logType == LogType.Success)
-                {
-                    CrestronConsole.PrintLine("[NVRDeviceService.OnLogMessage]" + message);
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                CrestronConsole.PrintLine("[NVRDeviceService.OnLogMessage]" + message);
             }
             LogMessage?.Invoke(this, new NVRLogMessageEventArgs(message, logType, IP, Name));
         }
