@@ -493,11 +493,11 @@ namespace NVR_RALDERIA_EventManager.NVRServices
         #region HMI控制方法
 
         /// <summary>
-        /// HMI控制 - 按键和保护
+        /// HMI控制 - 设备本地Web按键
         /// </summary>
         /// <param name="ip">设备IP</param>
-        /// <param name="button">按键锁定 0-解锁 1-锁定</param>
-        /// <param name="status">震动保护 0-关闭 1-开启</param>
+        /// <param name="button">键：1-上，2-下，3-左，4-右，5-确定，6-返回</param>
+        /// <param name="status">键状态：1-按下，2-松开</param>
         /// <returns>是否成功</returns>
         public bool HMICtrl(string ip, uint button, uint status)
         {
