@@ -122,9 +122,7 @@ namespace MivoVel.Driver
 
                 LogHelper.Info($"Transport/SafeDispatch: Sending {method} request to {url}");
 
-                string response = DigestAuthHelper.DigestRequest(method, url, body, _username, _password);
-
-                return response;
+                return DigestAuthHelper.DigestRequest(method, url, body, _username, _password);
             }
             catch (Exception ex)
             {
